@@ -1,0 +1,90 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace PrematureUpdateBlocker.Tests
+{
+    /// <summary>
+    /// Runs the built tool as the bundle does, a child mono process in a fresh work folder, and reads
+    /// its exit code, its log and Mono's file-backed event log. One class, so that runs never overlap.
+    /// </summary>
+    public class ToolRunTests : IDisposable
+    {
+        // -1 as a process exit code, as the parent sees it.
+        private const int Blocked = 255;
+        private const string LogFolder = "C:/Users/Public/Documents/Brimerel_InstrumentAgent/Logs/installer";
+        private const string UpdateInstaller = @"C:\Users\Public\Documents\Brimerel_InstrumentAgent\Updates\1.2\setup.exe";
+        private const string EndingLine = "Ending [Premature-Update-Blocker] Tool";
+
+        private readonly string _workFolder = Path.Combine(Path.GetTempPath(), "update-blocker-" + Guid.NewGuid().ToString("N"));
+
+        public ToolRunTests()
+        {
+            Directory.CreateDirectory(Path.Combine(_workFolder, LogFolder));
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_workFolder, true);
+        }
+
+        private int RunTool(params string[] args)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrematureUpdateBlocker.exe");
+            var start = new ProcessStartInfo("mono", $"\"{exe}\" " + string.Join(" ", args.Select(a => $"\"{a}\"")))
+            {
+                WorkingDirectory = _workFolder,
+                UseShellExecute = false
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(_workFolder, "eventlog");
+            using (Process tool = Process.Start(start))
+            {
+                tool.WaitForExit();
+                return tool.ExitCode;
+            }
+        }
+
+        private string ReadLog()
+        {
+            return File.ReadAllText(Directory.GetFiles(Path.Combine(_workFolder, LogFolder)).Single()).TrimEnd();
+        }
+
+        [Fact]
+        public void OperationOtherThanInstall_IsSkipped()
+        {
+            Assert.Equal(0, RunTool("repair", UpdateInstaller));
+            string log = ReadLog();
+            Assert.Contains("The detected operation to perform is not an installation. Skipping execution of tool", log);
+            Assert.EndsWith(EndingLine, log);
+        }
+
+        [Fact]
+        public void InstallerOutsideUpdateFolder_IsSkipped()
+        {
+            Assert.Equal(0, RunTool("install", @"C:\Users\someone\Downloads\setup.exe"));
+            Assert.Contains("is not an automatic update from the service. Skipping execution of tool", ReadLog());
+        }
+
+        [Fact]
+        public void MissingLogFolder_GoesToEventLogAndBlocks()
+        {
+            Directory.Delete(Path.Combine(_workFolder, "C:"), true);
+            Assert.Equal(Blocked, RunTool("install", UpdateInstaller));
+            Assert.False(Directory.Exists(Path.Combine(_workFolder, LogFolder)));
+            string entries = string.Concat(Directory.GetFiles(Path.Combine(_workFolder, "eventlog", "Application")).Select(File.ReadAllText));
+            Assert.Contains("The tool was not able to create a log in the computer.", entries);
+        }
+
+        [Fact]
+        public void MissingArgument_Blocks()
+        {
+            Assert.Equal(Blocked, RunTool("install"));
+            string log = ReadLog();
+            Assert.Contains("An error was detected in the tool", log);
+            Assert.EndsWith(EndingLine, log);
+        }
+    }
+}
