@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace PrematureUpdateBlocker.Tests
@@ -47,6 +48,30 @@ namespace PrematureUpdateBlocker.Tests
             }
         }
 
+        // sh stays as the fake bundle's process, with the arguments after the script in its command line.
+        // Mono splits these arguments as a shell does, so the installer path is written with "/".
+        private static Process StartFakeBundle(string installer)
+        {
+            return Process.Start(new ProcessStartInfo("/bin/sh", $"-c \"sleep 30; :\" x -burn.clean.room={installer}") { UseShellExecute = false });
+        }
+
+        // Runs the tool's entry point inside the test process, where Mono shares a named mutex.
+        private int RunToolInProcess(params string[] args)
+        {
+            string testFolder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _workFolder;
+            try
+            {
+                typeof(Logger).Assembly.EntryPoint.Invoke(null, new object[] { args });
+                return Environment.ExitCode;
+            }
+            finally
+            {
+                Environment.ExitCode = 0;
+                Environment.CurrentDirectory = testFolder;
+            }
+        }
+
         private string ReadLog()
         {
             return File.ReadAllText(Directory.GetFiles(Path.Combine(_workFolder, LogFolder)).Single()).TrimEnd();
@@ -85,6 +110,80 @@ namespace PrematureUpdateBlocker.Tests
             string log = ReadLog();
             Assert.Contains("An error was detected in the tool", log);
             Assert.EndsWith(EndingLine, log);
+        }
+    
+        [Fact]
+        public void NoOtherBundleAndFreeInstaller_AllowsUpdate()
+        {
+            // Only the bundle's own process runs, and the update folder check ignores letter case.
+            using (Process ownBundle = StartFakeBundle("C:/x/BrimerelAlmanacAgentInstaller.exe"))
+            {
+                try
+                {
+                    Assert.Equal(0, RunTool("install", UpdateInstaller.ToUpper()));
+                }
+                finally
+                {
+                    ownBundle.Kill();
+                }
+            }
+
+            string log = ReadLog();
+            Assert.Contains("There are no other installers running on the system", log);
+            Assert.Contains("The install service is free", log);
+            Assert.Contains("The tool will allow the current update process", log);
+        }
+
+        [Fact]
+        public void AnotherBundleRunning_BlocksUpdate()
+        {
+            using (Process otherBundle = StartFakeBundle("C:/x/a.exe"))
+            {
+                try
+                {
+                    Assert.Equal(Blocked, RunTool("install", UpdateInstaller));
+                }
+                finally
+                {
+                    otherBundle.Kill();
+                }
+            }
+
+            string log = ReadLog();
+            Assert.Contains("Process [0]: /bin/sh -c sleep 30; : x -burn.clean.room=C:/x/a.exe", log);
+            Assert.Contains("The tool will proceed to block the current update process", log);
+        }
+
+        [Fact]
+        public void InstallerMutex_BlocksWhileHeldAndAllowsWhenFree()
+        {
+            using (var installerMutex = new Mutex(false, @"Global\_MSIExecute"))
+            using (var held = new ManualResetEvent(false))
+            using (var release = new ManualResetEvent(false))
+            {
+                var holder = new Thread(() =>
+                {
+                    installerMutex.WaitOne();
+                    held.Set();
+                    release.WaitOne();
+                    installerMutex.ReleaseMutex();
+                });
+                holder.Start();
+                held.WaitOne();
+                try
+                {
+                    Assert.Equal(-1, RunToolInProcess("install", UpdateInstaller));
+                    Assert.Contains("The install service is busy", ReadLog());
+                }
+                finally
+                {
+                    release.Set();
+                    holder.Join();
+                }
+
+                Assert.Equal(0, RunToolInProcess("install", UpdateInstaller));
+                Assert.Contains("The install service is free", ReadLog());
+            }
         }
     }
 }
