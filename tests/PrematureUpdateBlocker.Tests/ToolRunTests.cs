@@ -111,7 +111,7 @@ namespace PrematureUpdateBlocker.Tests
             Assert.Contains("An error was detected in the tool", log);
             Assert.EndsWith(EndingLine, log);
         }
-    
+
         [Fact]
         public void NoOtherBundleAndFreeInstaller_AllowsUpdate()
         {
