@@ -50,9 +50,19 @@ namespace PrematureUpdateBlocker.Tests
 
         // sh stays as the fake bundle's process, with the arguments after the script in its command line.
         // Mono splits these arguments as a shell does, so the installer path is written with "/".
-        private static Process StartFakeBundle(string installer)
+        private int RunToolBesideFakeBundle(string bundleInstaller, params string[] args)
         {
-            return Process.Start(new ProcessStartInfo("/bin/sh", $"-c \"sleep 30; :\" x -burn.clean.room={installer}") { UseShellExecute = false });
+            using (Process bundle = Process.Start(new ProcessStartInfo("/bin/sh", $"-c \"sleep 30; :\" x -burn.clean.room={bundleInstaller}") { UseShellExecute = false }))
+            {
+                try
+                {
+                    return RunTool(args);
+                }
+                finally
+                {
+                    bundle.Kill();
+                }
+            }
         }
 
         // Runs the tool's entry point inside the test process, where Mono shares a named mutex.
@@ -116,17 +126,7 @@ namespace PrematureUpdateBlocker.Tests
         public void NoOtherBundleAndFreeInstaller_AllowsUpdate()
         {
             // Only the bundle's own process runs, and the update folder check ignores letter case.
-            using (Process ownBundle = StartFakeBundle("C:/x/BrimerelAlmanacAgentInstaller.exe"))
-            {
-                try
-                {
-                    Assert.Equal(0, RunTool("install", UpdateInstaller.ToUpper()));
-                }
-                finally
-                {
-                    ownBundle.Kill();
-                }
-            }
+            Assert.Equal(0, RunToolBesideFakeBundle("C:/x/BrimerelAlmanacAgentInstaller.exe", "install", UpdateInstaller.ToUpper()));
 
             string log = ReadLog();
             Assert.Contains("There are no other installers running on the system", log);
@@ -137,17 +137,7 @@ namespace PrematureUpdateBlocker.Tests
         [Fact]
         public void AnotherBundleRunning_BlocksUpdate()
         {
-            using (Process otherBundle = StartFakeBundle("C:/x/a.exe"))
-            {
-                try
-                {
-                    Assert.Equal(Blocked, RunTool("install", UpdateInstaller));
-                }
-                finally
-                {
-                    otherBundle.Kill();
-                }
-            }
+            Assert.Equal(Blocked, RunToolBesideFakeBundle("C:/x/a.exe", "install", UpdateInstaller));
 
             string log = ReadLog();
             Assert.Contains("Process [0]: /bin/sh -c sleep 30; : x -burn.clean.room=C:/x/a.exe", log);
