@@ -57,7 +57,7 @@ namespace PrematureUpdateBlocker
                 // 3. No other "wixbundle" processes exist and Msiexec is not marked busy
                 // -----------------------------------------------------------------------
                 // READ ARGS AND VALIDATE FLOW CONDITIONS
-                if (InstallOperationInValid(args[0]))
+                if (InstallOperationInvalid(args[0]))
                 {
                     // When the operation is not an install, the tool returns with exit code 0 and
                     // does not block the update.
@@ -101,7 +101,7 @@ namespace PrematureUpdateBlocker
             }
         }
 
-        private static bool InstallOperationInValid(string operationCommand)
+        private static bool InstallOperationInvalid(string operationCommand)
         {
             _log.WriteLog($"The operation action passed from the bundle is: {operationCommand}");
             if (operationCommand != "install")
